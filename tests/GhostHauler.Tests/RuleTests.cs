@@ -156,4 +156,20 @@ public class RuleTests
         PhotonNetwork.Deliver(sent.Code, new object[] { ghost.GetComponent<PhotonView>().ViewID, 7, shots }, sender);
         Assert.Equal(39, Host.Charge(ghost));
     }
+
+    [Fact]
+    public void InMultiplayerHeldInteractGoesToEveryClientAsHonkRpcAndAGoneVehicleDropsItsSkin()
+    {
+        Host.Start();
+        HostGame.Multiplayer = true;
+        ItemVehicle ghost = Host.Drive();
+        HostGame.Hold(InputKey.Interact, true);
+        Engine.Step(20);
+        Assert.Contains(PhotonNetwork.Outbox, m => m.Method == "HonkRPC" && (int)m.Parameters[0] == 0);
+        Assert.InRange(Host.Charge(ghost), 36, 38);
+        Object.Destroy(ghost.gameObject);
+        Engine.Step(2);
+        Assert.DoesNotContain(Host.Field<System.Collections.IEnumerable>(Host.Plugin, "skins").Cast<object>(),
+            skin => ReferenceEquals(Host.Field<ItemVehicle>(skin, "vehicle"), ghost));
+    }
 }
