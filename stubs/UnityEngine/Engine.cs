@@ -36,8 +36,7 @@ namespace UnityEngine
             for (int frame = 0; frame < frames; frame++)
             {
                 Time.Advance();
-                MonoBehaviour[] live = objects.Where(go => go && !go.IsAsset && go.activeInHierarchy)
-                    .SelectMany(go => go.components.OfType<MonoBehaviour>()).ToArray();
+                MonoBehaviour[] live = Find(typeof(MonoBehaviour)).Cast<MonoBehaviour>().ToArray();
                 foreach (MonoBehaviour b in live)
                     if (Running(b) && !b.started) { b.started = true; Send(b, "Start"); }
                 foreach (MonoBehaviour b in live) if (Running(b)) Send(b, "Update");

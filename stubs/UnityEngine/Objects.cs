@@ -20,7 +20,6 @@ namespace UnityEngine
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
 
         // A destroyed object compares equal to null, as in the engine.
         private static bool Dead(Object o) => o is null || o.destroyed;
@@ -357,10 +356,7 @@ namespace UnityEngine.SceneManagement
     {
         internal const int DontDestroyOnLoadHandle = 1;
         internal int handle;
-        private static readonly Dictionary<int, string> names = new() { [DontDestroyOnLoadHandle] = "DontDestroyOnLoad" };
         internal static Scene Of(int handle) => new() { handle = handle };
-        internal static Scene Create(int handle, string name) { names[handle] = name; return Of(handle); }
-        public string name => names.TryGetValue(handle, out string n) ? n : null;
         public bool IsValid() => handle != 0;
         public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
         public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
@@ -372,8 +368,7 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         private static int nextHandle = 2;
-        internal static Scene active = Scene.Create(nextHandle, "Main");
-        public static Scene GetActiveScene() => active;
+        internal static Scene active = Scene.Of(nextHandle);
 
         // Unloads every object of the old scene at once (kept objects stay), then makes the new scene active.
         public static void LoadScene(string sceneName)
@@ -381,7 +376,7 @@ namespace UnityEngine.SceneManagement
             foreach (GameObject go in Engine.objects.ToArray())
                 if (go && go.transform.parent == null && !go.IsAsset && go.sceneHandle != Scene.DontDestroyOnLoadHandle)
                     Engine.DestroyNow(go);
-            active = Scene.Create(++nextHandle, sceneName);
+            active = Scene.Of(++nextHandle);
         }
     }
 }

@@ -43,14 +43,11 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => properties[Shader.PropertyToID(name)] = value;
         public Color GetColor(int id) => properties.TryGetValue(id, out object v) && v is Color c ? c : Color.clear;
         public void SetFloat(string name, float value) => properties[Shader.PropertyToID(name)] = value;
-        public float GetFloat(string name) => properties.TryGetValue(Shader.PropertyToID(name), out object v) && v is float f ? f : 0f;
         public void SetInt(string name, int value) => SetFloat(name, value);
         public void SetTexture(string name, Texture value) => properties[Shader.PropertyToID(name)] = value;
         public Texture GetTexture(string name) => properties.TryGetValue(Shader.PropertyToID(name), out object v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out string v) ? v : "";
     }
 
     [Serializable]
@@ -81,17 +78,8 @@ namespace UnityEngine
             }
         }
         private int[] indices = Array.Empty<int>();
-        public (Vector3 min, Vector3 max) bounds { get; private set; }
-        public void RecalculateBounds()
-        {
-            Vector3 min = vertices.Length > 0 ? vertices[0] : Vector3.zero, max = min;
-            foreach (Vector3 v in vertices)
-            {
-                min = new Vector3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
-                max = new Vector3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
-            }
-            bounds = (min, max);
-        }
+        /// <summary>Bounds matter only to a renderer, which this stand-in has none of.</summary>
+        public void RecalculateBounds() { }
     }
 
     public class Texture : Object
@@ -103,19 +91,12 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         private static readonly byte[] PngSignature = { 137, 80, 78, 71, 13, 10, 26, 10 };
-        public int width { get; private set; }
-        public int height { get; private set; }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) { }
 
-        // Takes the size from a PNG's IHDR chunk; refuses bytes that are not a PNG. Pixels are not decoded.
-        public bool LoadImage(byte[] data, bool markNonReadable)
-        {
-            if (data == null || data.Length < 24 || !data.AsSpan(0, 8).SequenceEqual(PngSignature)
-                || System.Text.Encoding.ASCII.GetString(data, 12, 4) != "IHDR") return false;
-            width = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
-            height = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
-            return true;
-        }
+        // Accepts bytes that start as a PNG (signature, then the IHDR chunk); pixels are not decoded.
+        public bool LoadImage(byte[] data, bool markNonReadable) =>
+            data != null && data.Length >= 24 && data.AsSpan(0, 8).SequenceEqual(PngSignature)
+            && System.Text.Encoding.ASCII.GetString(data, 12, 4) == "IHDR";
     }
 
     public class Renderer : Component
@@ -151,7 +132,6 @@ namespace UnityEngine
         }
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
         public void SetPositions(Vector3[] positions) { for (int i = 0; i < Math.Min(positions.Length, points.Length); i++) points[i] = positions[i]; }
     }
 
@@ -196,11 +176,6 @@ namespace UnityEngine
         public bool SetData(float[] data, int offsetSamples)
         {
             Array.Copy(data, 0, samples, offsetSamples * channels, Math.Min(data.Length, samples.Length - offsetSamples * channels));
-            return true;
-        }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(samples, offsetSamples * channels, data, 0, Math.Min(data.Length, samples.Length - offsetSamples * channels));
             return true;
         }
     }

@@ -79,5 +79,7 @@ static class Host
     internal static ItemVehicle Truck() => UnityEngine.Object.FindObjectsByType<ItemVehicle>(FindObjectsSortMode.None)
         .SingleOrDefault(v => v.GetComponents<MonoBehaviour>().Any(c => c.GetType().Name == "TruckGhost"));
 
-    internal static int Named(string name) => UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t.name == name);
+    internal static Transform[] AllNamed(string name) =>
+        UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name == name).ToArray();
+    internal static int Named(string name) => AllNamed(name).Length;
 }

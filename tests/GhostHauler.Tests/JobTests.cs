@@ -107,7 +107,7 @@ public class JobTests
         ItemVehicle ghost = Host.Drive();
         ghost.PlayHonk(0);
         Engine.Step(2);
-        GameObject panel = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Single(t => t.name == "Ghost gun battery").gameObject;
+        GameObject panel = Host.AllNamed("Ghost gun battery").Single().gameObject;
         Assert.Equal(10, panel.GetComponentInChildren<BatteryVisualLogic>().batteryBarContainer.childCount);
         Assert.Contains(panel.GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.text == "39/40");
         ghost.Dismount();
@@ -171,10 +171,10 @@ public class JobTests
         Host.Start();
         ItemVehicle ghost = Host.Drive();
         ghost.PlayHonk(0);
-        Transform bullet = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Single(t => t.name == "Ghost pistol bullet");
+        Transform bullet = Host.AllNamed("Ghost pistol bullet").Single();
         Assert.All(bullet.GetComponent<ItemGunBullet>().shootLine.colorGradient.colorKeys, k => Assert.Equal(new Color(0.025f, 0.23f, 1f), k.color));
         Assert.Equal(1, Host.Named("Ghost pistol flash"));
-        Assert.Equal(7, Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Single(t => t.name == "Ghost plasma").childCount);
+        Assert.Equal(7, Host.AllNamed("Ghost plasma").Single().childCount);
         AudioSource chime = Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Single(s => s.clip.name == "Ghost plasma");
         Assert.Equal(.25f, chime.clip.length, 3);
     }
