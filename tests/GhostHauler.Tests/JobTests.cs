@@ -108,9 +108,9 @@ public class JobTests
         ghost.PlayHonk(0);
         Engine.Step(2);
         GameObject panel = Host.AllNamed("Ghost gun battery").Single().gameObject;
-        Assert.Equal(10, panel.GetComponentInChildren<BatteryVisualLogic>().batteryBarContainer.childCount);
-        Assert.Contains(panel.GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.text == "39/40");
         Transform bars = panel.GetComponentInChildren<BatteryVisualLogic>().batteryBarContainer;
+        Assert.Equal(10, bars.childCount);
+        Assert.Contains(panel.GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.text == "39/40");
         Assert.Equal(new[] { 1f, .75f }, new[] { bars.GetChild(8).localScale.x, bars.GetChild(9).localScale.x });
         ghost.Dismount();
         Engine.Step(2);
