@@ -56,7 +56,7 @@ internal sealed class GhostGauge : System.IDisposable
         meter = UnityEngine.Object.Instantiate( source, pane, false );
         meter.itemBattery = null;
         meter.inUI = true;
-        meter.batteryBars = 10;
+        meter.batteryBars = GhostPods.Bars;
         /* Disable child width scaling before our first update. */
         meter.batteryBarContainerGroup.childScaleWidth = false;
         meter.transform.localPosition = Vector3.zero;
@@ -98,7 +98,7 @@ internal sealed class GhostGauge : System.IDisposable
         }
         // Drawing waits until the container holds exactly ten bars; copied bars still pending
         // destruction also count toward this.
-        if ( !meter || !meter.isActiveAndEnabled || meter.batteryBarContainer.childCount != 10 )
+        if ( !meter || !meter.isActiveAndEnabled || meter.batteryBarContainer.childCount != GhostPods.Bars )
         {
             return;
         }
@@ -117,13 +117,13 @@ internal sealed class GhostGauge : System.IDisposable
         }
         // Rounds up to whole bars: a charge of 13 gives 4 bars, the fourth at (13 - 12) / 4 = 0.25
         // of full width, while 16 gives 4 full bars and 0 gives none.
-        int display = ( charge + 4 - 1 ) / 4;
+        int display = ( charge + GhostPods.PerBar - 1 ) / GhostPods.PerBar;
         Transform bars = meter.batteryBarContainer;
-        for ( int i = 0; i < 10; i++ )
+        for ( int i = 0; i < GhostPods.Bars; i++ )
         {
             RectTransform bar = ( RectTransform ) bars.GetChild( i );
             float portion = i == display - 1
-                ? ( charge - i * 4 ) / 4F
+                ? ( charge - i * GhostPods.PerBar ) / ( float ) GhostPods.PerBar
                 : 1;
             // A partial bar pivots on its left edge so the scale shrinks it from the right; full
             // bars keep a centred pivot.
@@ -141,7 +141,7 @@ internal sealed class GhostGauge : System.IDisposable
             meter.BatteryColorMainSet( colors.GetColorLight() );
             meter.batteryBorderMain.color = colors.GetColorMain();
         }
-        count.text = charge + "/" + 40;
+        count.text = charge + "/" + GhostPods.Capacity;
         previous = charge;
     }
 
