@@ -72,7 +72,7 @@ internal sealed class GhostPods : IDisposable
     private int charge = Capacity;
     private GhostPulse effects;
     private static NetworkedEvent power;
-    private ItemBattery engine;
+    private ItemBattery battery;
     private ItemAttributes attributes;
     private PhotonView view;
     private string saveKey;
@@ -102,7 +102,7 @@ internal sealed class GhostPods : IDisposable
         this.left = left;
         frame = right.parent;
         neutral = vehicle.steeringTransform.localRotation;
-        mask = (int)SemiFunc.LayerMaskGetShouldHits();
+        mask = SemiFunc.LayerMaskGetShouldHits();
         controls = new GhostControls(vehicle, Fire, () => charge);
         RegisterPower();
     }
@@ -122,7 +122,7 @@ internal sealed class GhostPods : IDisposable
             SelectTarget();
             nextScan = Time.time + 0.065f;
         }
-        controls.Tick(enabled, (bool)target);
+        controls.Tick(enabled, target);
         if (effects != null) effects.Tick(enabled);
         if (!enabled) return;
 
@@ -146,7 +146,7 @@ internal sealed class GhostPods : IDisposable
     private void Aim(Transform pod, Quaternion steering)
     {
         Quaternion desired = steering;
-        if ((bool)target && target.CenterTransform)
+        if (target && target.CenterTransform)
         {
             Vector3 local = frame.InverseTransformDirection(
                 target.CenterTransform.position - pod.position);
@@ -162,13 +162,13 @@ internal sealed class GhostPods : IDisposable
     private static bool Alive(Enemy enemy)
     {
         // Spawning and despawning enemies are never treated as alive.
-        if (!enemy || !((Behaviour)enemy).isActiveAndEnabled
+        if (!enemy || !enemy.isActiveAndEnabled
             || !enemy.CenterTransform || enemy.CurrentState == EnemyState.Despawn
             || enemy.CurrentState == EnemyState.Spawn) return false;
         EnemyHealth health = enemy.GetComponent<EnemyHealth>();
         // Dead and Dying are read by reflection from EnemyHealth; either flag set, or a missing or
         // disabled health component, counts as not alive.
-        return health && ((Behaviour)health).isActiveAndEnabled
+        return health && health.isActiveAndEnabled
             && !(bool)Dead.GetValue(health)
             && !(bool)Dying.GetValue(health);
     }
@@ -206,10 +206,10 @@ internal sealed class GhostPods : IDisposable
         // Distances are measured from the midpoint between the pods. The target must be at least
         // 0.36 ahead along forward, within Reach, and along / distance must be at least 0.819152;
         // a point 10 away but only 8 ahead gives 0.8 and is rejected.
-        Vector3 errand = point - (right.position + left.position) * 0.5f;
-        float distance = errand.magnitude;
-        float along = Vector3.Dot(errand, frame.forward);
-        if (along < 0.36f || errand.sqrMagnitude > Reach * Reach
+        Vector3 offset = point - (right.position + left.position) * 0.5f;
+        float distance = offset.magnitude;
+        float along = Vector3.Dot(offset, frame.forward);
+        if (along < 0.36f || offset.sqrMagnitude > Reach * Reach
             || along < 0.819152f * distance) return false;
         return Clear(right, point, enemy) || Clear(left, point, enemy);
     }
@@ -311,9 +311,7 @@ internal sealed class GhostPods : IDisposable
         // An even shot count fires the left pod and odd the right; ReceivePower tests the count
         // after increment, so odd there also means left.
         Transform pod = (shots & 1) == 0 ? left : right;
-        Vector3 end;
-        bool contact;
-        Enemy enemy = Cast(pod, out end, out contact);
+        Enemy enemy = Cast(pod, out Vector3 end, out bool contact);
         shots++;
         charge--;
         SaveCharge();
@@ -342,7 +340,7 @@ internal sealed class GhostPods : IDisposable
         // Locked only if the target is still clear from this pod. A locked pod is snapped in world
         // space to face the target, overriding Aim's gradual turn, and the ray is shortened to the
         // target distance.
-        bool locked = (bool)target
+        bool locked = target
             && Clear(pod, target.CenterTransform.position, target);
         float distance = Reach;
         if (locked)
@@ -387,18 +385,18 @@ internal sealed class GhostPods : IDisposable
 
     private void RegisterPower()
     {
-        engine = vehicle.GetComponent<ItemBattery>();
+        battery = vehicle.GetComponent<ItemBattery>();
         attributes = vehicle.GetComponent<ItemAttributes>();
         loaner = vehicle.GetComponent<TruckGhost>();
         view = vehicle.GetComponent<PhotonView>();
-        if (engine) Batteries[engine] = this;
+        if (battery) Batteries[battery] = this;
     }
 
     private void UnregisterPower()
     {
-        // ReferenceEquals is used instead of Unity's null test so an engine already destroyed is
+        // ReferenceEquals is used instead of Unity's null test so a battery already destroyed is
         // still removed from the table.
-        if (!ReferenceEquals(engine, null)) Batteries.Remove(engine);
+        if (!ReferenceEquals(battery, null)) Batteries.Remove(battery);
     }
 
     // Run identity is exposed on the instantiated item, so the save key is taken from it here.
@@ -455,15 +453,14 @@ internal sealed class GhostPods : IDisposable
         if (!___chargeArea || ___chargeAreaCheckTimer != 0f || Batteries.Count == 0)
             return;
         bool needs = false;
-        foreach (var engine in Batteries)
-            if (engine.Key && engine.Value.charge < Capacity
-                && !___itemsCharging.Contains(engine.Key)) { needs = true; break; }
+        foreach (var entry in Batteries)
+            if (entry.Key && entry.Value.charge < Capacity
+                && !___itemsCharging.Contains(entry.Key)) { needs = true; break; }
         if (!needs) return;
-        Transform area = ___chargeArea;
         // The box uses half the area's world scale as half extents; each registered battery found
         // inside that is not full and not yet listed is appended.
-        foreach (Collider surface in Physics.OverlapBox(area.position,
-            area.lossyScale * 0.5f, area.rotation,
+        foreach (Collider surface in Physics.OverlapBox(___chargeArea.position,
+            ___chargeArea.lossyScale * 0.5f, ___chargeArea.rotation,
             SemiFunc.LayerMaskGetPhysGrabObject()))
         {
             ItemBattery battery = surface.GetComponentInParent<ItemBattery>();
@@ -486,9 +483,9 @@ internal sealed class GhostPods : IDisposable
             || !SemiFunc.IsMasterClientOrSingleplayer()) return;
         foreach (ItemBattery entry in ___itemsCharging)
         {
-            if (!entry || !Batteries.TryGetValue(entry, out GhostPods vehicle)
-                || vehicle.charge >= Capacity || ___chargeFloat <= 0f) continue;
-            float percent = vehicle.ReceiveCharge(
+            if (!entry || !Batteries.TryGetValue(entry, out GhostPods pods)
+                || pods.charge >= Capacity || ___chargeFloat <= 0f) continue;
+            float percent = pods.ReceiveCharge(
                 Mathf.Min(20f * Time.deltaTime, ___chargeFloat / ___batteryChargeCost));
             if (percent <= 0f) continue;
             ___chargeFloat = Mathf.Max(0f, ___chargeFloat - percent * ___batteryChargeCost);
@@ -540,10 +537,10 @@ internal sealed class GhostPods : IDisposable
             || data[0] is not int viewID || data[1] is not int remote
             || data[2] is not int fired) return;
         PhotonView photon = PhotonView.Find(viewID);
-        ItemBattery engine = photon ? photon.GetComponent<ItemBattery>() : null;
+        ItemBattery battery = photon ? photon.GetComponent<ItemBattery>() : null;
         // Charges outside 0..40 and shot counts below the local count are rejected so an older
         // message cannot roll state back; an equal count updates charge without replaying a shot.
-        if (!engine || !Batteries.TryGetValue(engine, out GhostPods pods)
+        if (!battery || !Batteries.TryGetValue(battery, out GhostPods pods)
             || remote is < 0 or > Capacity || fired < pods.shots) return;
         // Effects replay only when the shot count advanced and the message carries an end point
         // and contact flag.
