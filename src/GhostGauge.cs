@@ -25,21 +25,20 @@ internal sealed class GhostGauge : System.IDisposable
     private static TextMeshProUGUI Label( Transform parent, TextMeshProUGUI source,
                                           string text, float x )
     {
-        string name = "Plasma " + text;
-        RectTransform pane = new GameObject( name, typeof( RectTransform ) ).transform as RectTransform;
+        RectTransform pane = new GameObject( "Plasma " + text, typeof( RectTransform ) ).transform as RectTransform;
         pane.gameObject.layer = parent.gameObject.layer;
         pane.SetParent( parent, false );
         pane.anchoredPosition = new Vector2( x, 0 );
         pane.sizeDelta = new Vector2( 42, 14 );
-        TextMeshProUGUI item = pane.gameObject.AddComponent<TextMeshProUGUI>();
-        item.font = source.font;
-        item.fontSize = 11;
-        item.alignment = TextAlignmentOptions.Center;
-        item.raycastTarget = false;
-        item.colorGradient = source.colorGradient;
-        item.enableVertexGradient = source.enableVertexGradient;
-        item.text = text;
-        return item;
+        TextMeshProUGUI label = pane.gameObject.AddComponent<TextMeshProUGUI>();
+        label.font = source.font;
+        label.fontSize = 11;
+        label.alignment = TextAlignmentOptions.Center;
+        label.raycastTarget = false;
+        label.colorGradient = source.colorGradient;
+        label.enableVertexGradient = source.enableVertexGradient;
+        label.text = text;
+        return label;
     }
 
     private void Build( TextMeshProUGUI prompt, BatteryVisualLogic source )

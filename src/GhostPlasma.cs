@@ -105,18 +105,18 @@ internal sealed class GhostPlasma : System.IDisposable
             lines[ 0 ].SetPosition( i, tip + ( .34F + .11F * i ) * body );
         }
         // Arc jitter changes in six discrete steps per lifetime rather than continuously.
-        float tick = Mathf.Floor( age * 6 );
+        float step = Mathf.Floor( age * 6 );
         for ( int a = 1; a <= 2; a++ )
         {
-            float start = phase + a * 2.86F + age * 2;
+            float arcStart = phase + a * 2.86F + age * 2;
             for ( int i = 0; i < arc.Length; i++ )
             {
                 float blend = i / ( float ) ( arc.Length - 1 );
-                float shake = Mathf.Sin( i * 12.97F + a * 7 + phase + tick * 4 );
-                float angle = start + blend * 2 + .66F * shake;
+                float shake = Mathf.Sin( i * 12.97F + a * 7 + phase + step * 4 );
+                float angle = arcStart + blend * 2 + .66F * shake;
                 // The sine of blend times pi makes the radius zero at both ends, so each arc
                 // starts and ends on the beam axis.
-                float radius = fade * ( .094F + .046F * Mathf.Sin( i * 8.9F + start + tick ) ) * Mathf.Sin( blend * Mathf.PI );
+                float radius = fade * ( .094F + .046F * Mathf.Sin( i * 8.9F + arcStart + step ) ) * Mathf.Sin( blend * Mathf.PI );
                 arc[ i ] = tip + body * blend + ( side * Mathf.Cos( angle ) + up * Mathf.Sin( angle ) ) * radius;
             }
             lines[ a ].widthMultiplier = .019F * fade;
@@ -129,11 +129,11 @@ internal sealed class GhostPlasma : System.IDisposable
             // Sparks sit at 0.92, 0.76, 0.60 and 0.44 of the body, trail back along it, and spread
             // farther outward as age grows.
             Vector3 sparkTip = tip + body * ( .92F - .16F * ( i - 3 ) );
-            float sparkSpin = ( .044F + age * .16F ) * Mathf.Min( 1, span * 3 );
+            float sparkSpread = ( .044F + age * .16F ) * Mathf.Min( 1, span * 3 );
             lines[ i ].widthMultiplier = .022F * fade;
-            lines[ i ].SetPosition( 0, sparkTip + swirl * sparkSpin );
-            lines[ i ].SetPosition( 1, sparkTip - .074F * body + swirl * ( sparkSpin + .032F * fade ) );
-            lines[ i ].SetPosition( 2, sparkTip - .15F * body + swirl * ( sparkSpin + .046F * fade ) );
+            lines[ i ].SetPosition( 0, sparkTip + swirl * sparkSpread );
+            lines[ i ].SetPosition( 1, sparkTip - .074F * body + swirl * ( sparkSpread + .032F * fade ) );
+            lines[ i ].SetPosition( 2, sparkTip - .15F * body + swirl * ( sparkSpread + .046F * fade ) );
         }
     }
     public void Dispose()
