@@ -38,8 +38,8 @@ public sealed class GhostHaulerPlugin : BaseUnityPlugin
     /// Reflected private pool fields of RunManager; CacheTemplate writes the Ghost template into
     /// both, and Awake aborts if either is null.
     /// </summary>
-    private static readonly FieldInfo Solo = AccessTools.Field(typeof(RunManager), "singleplayerPool");
-    private static readonly FieldInfo Network = AccessTools.Field(typeof(RunManager), "multiplayerPool");
+    private static readonly FieldInfo SoloPool = AccessTools.Field(typeof(RunManager), "singleplayerPool");
+    private static readonly FieldInfo NetworkPool = AccessTools.Field(typeof(RunManager), "multiplayerPool");
 
     /// <summary>
     /// Static so the static Harmony callbacks can reach the live plugin's state; Shutdown clears it
@@ -65,7 +65,7 @@ public sealed class GhostHaulerPlugin : BaseUnityPlugin
     {
         try
         {
-            string directory = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Info.Location), "Assets");
+            string directory = Path.Combine(Path.GetDirectoryName(Info.Location), "Assets");
             // Mesh/material construction and model parsing finish before
             // Harmony patches or REPOLib registration mutate process state.
             asset = new GhostAsset(directory);
@@ -76,7 +76,7 @@ public sealed class GhostHaulerPlugin : BaseUnityPlugin
             hooks.Patch(AccessTools.Method(typeof(ItemVehicle), "Start"),
                 postfix: new HarmonyMethod(typeof(GhostHaulerPlugin), nameof(OnVehicleStarted)));
             // RunManager stores its prefab pools in private fields.
-            if (Solo == null || Network == null)
+            if (SoloPool == null || NetworkPool == null)
                 throw new MissingFieldException("Vehicle prefab pools unavailable.");
             // Re-runs CacheTemplate at every level start, so the template is put back into the
             // pools on each level load.
@@ -168,7 +168,7 @@ public sealed class GhostHaulerPlugin : BaseUnityPlugin
         // offsets below move them straight up in vehicle space.
         if (seat.seatTransform.parent != ghost.transform || seat.firstMountTransform.parent != ghost.transform)
             throw new InvalidOperationException("Unexpected Ghost rider hierarchy.");
-        Vector3 source = seat.seatTransform.localPosition;
+        Vector3 seatPosition = seat.seatTransform.localPosition;
         Transform chassis = ghost.transform.Find("Colliders");
         if (chassis == null) throw new InvalidOperationException("Hauler chassis missing.");
         BoxCollider deck = null;
@@ -181,14 +181,14 @@ public sealed class GhostHaulerPlugin : BaseUnityPlugin
             // Converts the seat point into the collider's own space, relative to its center, so
             // the footprint test works for rotated or scaled colliders.
             Vector3 local = collider.transform.InverseTransformPoint(
-                ghost.transform.TransformPoint(source)) - collider.center;
+                ghost.transform.TransformPoint(seatPosition)) - collider.center;
             if (Mathf.Abs(local.x) > collider.size.x * 0.5f || Mathf.Abs(local.z) > collider.size.z * 0.5f)
                 continue;
             Vector3 point = collider.transform.TransformPoint(collider.center + Vector3.up * (collider.size.y * 0.5f));
             float height = ghost.transform.InverseTransformPoint(point).y;
             // Example: with the seat at y 1.0 and box tops at 0.4, 0.7 and 1.2, the 1.2 box fails
             // the below-seat test and 0.7 wins over 0.4.
-            if (height < source.y && height > deckTop)
+            if (height < seatPosition.y && height > deckTop)
             {
                 deck = collider;
                 deckTop = height;
@@ -206,7 +206,7 @@ public sealed class GhostHaulerPlugin : BaseUnityPlugin
         support.transform.localScale = new Vector3(0.36f, 0.08f, 0.4f);
         // The support's top sits at the lifted deck height.
         support.transform.position = ghost.transform.TransformPoint(
-            source.x, deckTop + SeatLift - 0.04f, source.z);
+            seatPosition.x, deckTop + SeatLift - 0.04f, seatPosition.z);
         BoxCollider collision = support.GetComponent<BoxCollider>();
         collision.size = Vector3.one;
         collision.center = Vector3.zero;
@@ -215,7 +215,7 @@ public sealed class GhostHaulerPlugin : BaseUnityPlugin
         foreach (Renderer renderer in support.GetComponentsInChildren<Renderer>(true))
             renderer.forceRenderingOff = true;
 
-        seat.seatTransform.localPosition = source + lift;
+        seat.seatTransform.localPosition = seatPosition + lift;
         seat.firstMountTransform.localPosition += lift;
         // States 1 to 4 map to the seat mesh suffixes "MAIN", "BROKEN 1", "BROKEN 2" and "BROKEN
         // 3". A missing visual is skipped instead of failing.
@@ -236,8 +236,8 @@ public sealed class GhostHaulerPlugin : BaseUnityPlugin
     {
         RunManager manager = RunManager.instance;
         if (instance == null || instance.template == null || manager == null) return;
-        Dictionary<string, UnityEngine.Object> pool = (Dictionary<string, UnityEngine.Object>)Solo.GetValue(manager);
-        MultiplayerPool network = (MultiplayerPool)Network.GetValue(manager);
+        Dictionary<string, UnityEngine.Object> pool = (Dictionary<string, UnityEngine.Object>)SoloPool.GetValue(manager);
+        MultiplayerPool network = (MultiplayerPool)NetworkPool.GetValue(manager);
         pool[ResourceKey] = instance.template;
         network.ResourceCache[ResourceKey] = instance.template;
     }
@@ -534,18 +534,18 @@ internal sealed class GhostAsset : IDisposable
                 Color color = new(Number(reader), Number(reader), Number(reader), Number(reader));
                 float metallic = Number(reader), smoothness = Number(reader), emission = Number(reader);
                 string texture = ReadName(reader);
-                int capacity = ReadInt(reader, 3, 300000), count = ReadInt(reader, 3, 1800000);
+                int vertexCount = ReadInt(reader, 3, 300000), indexCount = ReadInt(reader, 3, 1800000);
                 // Each vertex is 8 floats (position, normal, UV), which is 32 bytes, and each
                 // index is a 4-byte int. Example: 100 vertices and 300 indices need 4400 bytes.
-                long faces = (long)capacity * 32 + (long)count * 4;
-                if (count % 3 != 0 || reader.BaseStream.Length - reader.BaseStream.Position < faces)
+                long geometryBytes = (long)vertexCount * 32 + (long)indexCount * 4;
+                if (indexCount % 3 != 0 || reader.BaseStream.Length - reader.BaseStream.Position < geometryBytes)
                     throw new InvalidDataException("Bad geometry for " + part.Name);
                 // Fully transparent parts are skipped.
                 if (color.a <= 0)
                 {
                     // Skips the part's geometry bytes unread. A skipped part adds nothing to the
                     // group mask.
-                    reader.BaseStream.Seek(faces, SeekOrigin.Current);
+                    reader.BaseStream.Seek(geometryBytes, SeekOrigin.Current);
                     Parts.RemoveAt(Parts.Count - 1);
                     continue;
                 }
@@ -573,7 +573,7 @@ internal sealed class GhostAsset : IDisposable
                     part.Material.EnableKeyword("_ALPHABLEND_ON");
                     part.Material.renderQueue = 3000;
                 }
-                ReadGeometry(reader, part, capacity, count);
+                ReadGeometry(reader, part, vertexCount, indexCount);
             }
             // Also rejects trailing bytes after the last part.
             if (groups != 31 || reader.BaseStream.Position != reader.BaseStream.Length)
@@ -642,7 +642,7 @@ internal sealed class GhostAsset : IDisposable
         int length = ReadInt(reader, 0, 512);
         byte[] bytes = reader.ReadBytes(length);
         if (bytes.Length != length) throw new EndOfStreamException();
-        return System.Text.Encoding.UTF8.GetString(bytes);
+        return Encoding.UTF8.GetString(bytes);
     }
     /// <summary>
     /// Rejects NaN and infinities so no non-finite value reaches a mesh or material.

@@ -57,9 +57,9 @@ static class GhostPrice
         if (multiplier <= 0f) multiplier = 4f;
         // With multiplier 4, the shift is 1000 × 10 / 4 = 2500, added to both the minimum and the
         // maximum.
-        float charge = CreditsPerUnit * Premium / multiplier;
-        ghost.value.valueMin = stock.value.valueMin + charge;
-        ghost.value.valueMax = stock.value.valueMax + charge;
+        float shift = CreditsPerUnit * Premium / multiplier;
+        ghost.value.valueMin = stock.value.valueMin + shift;
+        ghost.value.valueMax = stock.value.valueMax + shift;
     }
 
     // Pairs a rolled stock price with a rolled Ghost price and keeps the Ghost
